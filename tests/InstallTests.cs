@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 /// <summary>
@@ -457,7 +458,10 @@ public sealed class InstallTests : IDisposable
         Directory.CreateDirectory(folder);
         string exe = Path.Combine(folder, "TW13081901.exe");
         File.Copy("/bin/sleep", exe);
-        clients.Add(Process.Start(exe, "60"));
+        Process process = Process.Start(exe, "60");
+        clients.Add(process);
+        // The program looks for the client by name, which the child has only once it has exec'd.
+        while (!File.ReadAllText("/proc/" + process.Id + "/comm").StartsWith("TW13081901")) Thread.Sleep(10);
     }
 
     void EndClients()
