@@ -131,6 +131,23 @@ public sealed class InstallTests : IDisposable
     }
 
     [Fact]
+    public void V28RollsBackWhenAddedPagePassesLimit()
+    {
+        // Sprite.pak is appended first; damage-1.spr's bucket Sprite00.pak then has no room left under 4 GB.
+        Archive("Sprite", "damage-0.spr");
+        Archive("Sprite00", "a.spr");
+        using (FileStream pak = File.OpenWrite(In("Sprite00.pak"))) pak.SetLength(uint.MaxValue - 2L);
+        CopyDamagePages();
+        string before = Bytes("Sprite.idx", "Sprite.pak", "Sprite00.idx");
+
+        Assert.Equal(1, Run("003"));
+
+        Assert.Contains("資源庫超過 4 GB 索引上限。", Log("003", "error"));
+        Assert.Equal(before, Bytes("Sprite.idx", "Sprite.pak", "Sprite00.idx"));
+        Assert.Equal(uint.MaxValue - 2L, new FileInfo(In("Sprite00.pak")).Length);
+    }
+
+    [Fact]
     public void RecoversV27QueueBeforeImporter()
     {
         Archive("Sprite");

@@ -449,7 +449,7 @@ static class Install
                 byte[] bytes = assets[name];
                 long offset = pak.Seek(0, SeekOrigin.End);
                 if (offset + bytes.Length > uint.MaxValue)
-                    throw new IOException("Sprite archive exceeds its 32-bit index limit.");
+                    throw new IOException("資源庫超過 4 GB 索引上限。");
                 pak.Write(bytes, 0, bytes.Length);
                 Buffer.BlockCopy(BitConverter.GetBytes((uint)offset), 0, updated, targetRecord, 4);
                 Encoding.ASCII.GetBytes(name, 0, name.Length, updated, targetRecord + 4);
