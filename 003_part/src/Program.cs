@@ -360,7 +360,7 @@ static class Install
             // Indexes are swapped only after every pak has been appended and flushed.
             foreach (Archive archive in changed) File.Replace(archive.PendingPath, archive.IndexPath, null, true);
 
-            int checked1 = 0;
+            int verified = 0;
             // All archives are read back, including unchanged ones, using the positions in
             // Entries. AddMissingEntries may have moved those positions.
             foreach (Archive archive in archives)
@@ -371,11 +371,11 @@ static class Install
                 {
                     if (!Matches(pakStreams[archive], written, entry.Position, assets[entry.Name]))
                         throw new IOException("資源讀回核對失敗 " + entry.Name);
-                    checked1++;
+                    verified++;
                 }
             }
 
-            return "已核對 " + assets.Count + " 個 SPR，讀回 " + checked1 + " 筆資源。" + Environment.NewLine +
+            return "已核對 " + assets.Count + " 個 SPR，讀回 " + verified + " 筆資源。" + Environment.NewLine +
                 (changed.Count == 0 ? "客戶端已有完整更新。" : "備份位置 " + backup);
         }
         catch
