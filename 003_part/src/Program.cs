@@ -69,50 +69,50 @@ static class Install
 
     static int Main(string[] args)
     {
-        string productRoot = AppDomain.CurrentDomain.BaseDirectory;
+        string client = AppDomain.CurrentDomain.BaseDirectory;
         try
         {
-            string payload = Path.Combine(productRoot, "atu-morph-v25");
-            string v26Payload = Path.Combine(productRoot, "atu-morph-v26");
-            string legacyQueue = Path.Combine(productRoot, "atu-update");
-            string v28Payload = Path.Combine(productRoot, "atu-damage-v28");
+            string payload = Path.Combine(client, "atu-morph-v25");
+            string v26Payload = Path.Combine(client, "atu-morph-v26");
+            string legacyQueue = Path.Combine(client, "atu-update");
+            string v28Payload = Path.Combine(client, "atu-damage-v28");
             // Recovery runs before hasImporters is computed. If it moves every page out of the
             // legacy queue, the queue counts as empty and the importer is not started for it.
             bool hasV28Payload = Directory.Exists(v28Payload);
             if (hasV28Payload)
             {
-                GameClientProcess.RequireClosed(productRoot);
-                RecoverLegacyDamageQueue(productRoot, legacyQueue);
+                GameClientProcess.RequireClosed(client);
+                RecoverLegacyDamageQueue(client, legacyQueue);
             }
-            bool hasImporters = Directory.Exists(Path.Combine(productRoot, "atu-morph-v24"))
-                || Directory.Exists(Path.Combine(productRoot, "atu-morph-v23"))
-                || Directory.Exists(Path.Combine(productRoot, "atu-morph-v19"))
+            bool hasImporters = Directory.Exists(Path.Combine(client, "atu-morph-v24"))
+                || Directory.Exists(Path.Combine(client, "atu-morph-v23"))
+                || Directory.Exists(Path.Combine(client, "atu-morph-v19"))
                 || (Directory.Exists(legacyQueue) && Directory.EnumerateFileSystemEntries(legacyQueue).Any());
             bool hasV25 = Directory.Exists(payload);
             bool hasV26 = Directory.Exists(v26Payload);
             // Nothing is touched and no process check runs when no payload folder exists.
             if (!hasImporters && !hasV25 && !hasV26 && !hasV28Payload) return 0;
 
-            GameClientProcess.RequireClosed(productRoot);
+            GameClientProcess.RequireClosed(client);
             // A nonzero importer exit code is returned as is, and no later payload is applied.
             if (hasImporters)
             {
-                int importerExitCode = RunImporter(productRoot, "eat-v24-original.exe");
+                int importerExitCode = RunImporter(client, "eat-v24-original.exe");
                 if (importerExitCode != 0) return importerExitCode;
             }
             if (hasV25)
             {
                 // Each payload folder is renamed once it is applied, so a later run no longer
                 // finds it and does not apply it again.
-                RecordInstallation(productRoot, payload, "v25", ApplyWithMorph(productRoot, payload));
+                RecordInstallation(client, payload, "v25", ApplyWithMorph(client, payload));
             }
             if (hasV26)
             {
-                RecordInstallation(productRoot, v26Payload, "v26", Apply(productRoot, v26Payload, UpdatedFlightDigests));
+                RecordInstallation(client, v26Payload, "v26", Apply(client, v26Payload, UpdatedFlightDigests));
             }
             if (hasV28Payload)
             {
-                RecordInstallation(productRoot, v28Payload, "v28", Apply(productRoot, v28Payload, DamageV28.Digests, true));
+                RecordInstallation(client, v28Payload, "v28", Apply(client, v28Payload, DamageV28.Digests, true));
             }
             return 0;
         }
@@ -121,7 +121,7 @@ static class Install
             try
             {
                 // Logging errors are swallowed so that the failure still ends with exit code 1.
-                File.AppendAllText(Path.Combine(productRoot, "atu-update-error.log"), "Morph v25/v26: " + error.Message + Environment.NewLine, Encoding.UTF8);
+                File.AppendAllText(Path.Combine(client, "atu-update-error.log"), "Morph v25/v26: " + error.Message + Environment.NewLine, Encoding.UTF8);
             }
             catch { }
             return 1;
